@@ -1,8 +1,6 @@
 using System.Data;
 using System.Data.OracleClient;
 using System.Windows.Forms;
-using INTEX.Application.BaseUtilities;
-using INTEX.Application.BaseUtilities.BaseBANF;
 using ReflectionStudio.Core.Events;
 using INTEX.DataBase.Tools;
 using System;

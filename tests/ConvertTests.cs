@@ -86,7 +86,8 @@ namespace RENRATIA.Tests
             Assert.All(result.Tables["WDECK"].Rows.Cast<DataRow>(), r => Assert.Equal(1.545, double.Parse(r["WDVERBR"].ToString()), 9));
             Assert.Equal(4, result.Tables["WDECK"].Rows.Count);
             Assert.Equal(new[] { "020", "020", "020", "020" }, result.Tables["MDECK"].Rows.Cast<DataRow>().Select(r => r["MDPOS"].ToString()));
-            Assert.Equal(8, result.Tables["ABFOLGE"].Rows.Count);
+            Assert.Equal(new[] { "1 010", "1 020", "2 010", "2 020", "3 010", "3 020", "4 010", "4 020" }, result.Tables["ABFOLGE"].Rows
+                .Cast<DataRow>().Select(r => r["ABFAUFPOS"] + " " + r["ABFAFOLGE"]).OrderBy(k => k));
             Assert.Equal(new[] { "BLUE 10  5", "RED 7  3" },
                 result.Tables["ICC_ABPOSFS"].Rows.Cast<DataRow>().Select(r => r["FARBE"] + " " + r["S"] + " " + r["M"] + " " + r["L"]));
         }

@@ -15,6 +15,7 @@ namespace RENRATIA
         [STAThread]
         public static void Main()
         {
+            var app = new Application();
             // OracleConnection refuses the OLE DB provider part of the setting.
             string cs = Regex.Replace(Properties.Settings.Default.ConnectionString, @"Provider=[^;]*;?", "");
             var login = new OracleConnectionStringBuilder(cs);
@@ -26,7 +27,7 @@ namespace RENRATIA
                 { "User", login.UserID },
                 { "Pwd", login.Password },
             });
-            new Application().Run(new Window { Title = doc.Name, Content = doc });
+            app.Run(new Window { Title = doc.Name, Content = doc });
         }
     }
 }

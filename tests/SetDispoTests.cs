@@ -39,7 +39,7 @@ namespace RENRATIA.Tests
             var book = new HSSFWorkbook();
             Sheet(book, "MACHINES", new object[] { "MACHINE", "LINE" }, new object[] { "机器", "线" },
                 new object[] { "M01", "A" }, new object[] { "M02", "B" });
-            Sheet(book, "SHIFTS", new object[] { "SHIFT", "HOURS", "" , "NOTE" }, new object[] { "班次", "小时" },
+            Sheet(book, "SHIFTS", new object[] { "SHIFT", "HOURS", "", "NOTE" }, new object[] { "班次", "小时" },
                 new object[] { "1", 8.0 }, new object[] { "", "" }, new object[] { "2", 7.5 });
             using (FileStream file = File.Create(Interface("PRODSETUP.xls"))) book.Write(file);
 

@@ -80,7 +80,7 @@ namespace ExcelX.ExcelLib
         /// </summary>
         public void DataTableToExcel(DataTable table, int row, int col)
         {
-            if (sheet == null || table == null) return;
+            if (sheet == null) return;
             IRow header = sheet.GetRow(0);
             for (int c = col - 1; header != null && c < header.LastCellNum; c++)
             {

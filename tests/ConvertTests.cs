@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using INTEX.DataBase;
+using WPFExcelReport;
 using Xunit;
 
 namespace RENRATIA.Tests
@@ -52,13 +53,12 @@ namespace RENRATIA.Tests
         /// <summary>
         /// Converts the lines of order AB-000200 of style TS1001: BLUE S=10, L=5 and RED S=7, L=3.
         /// </summary>
-        static DataSet Convert(Db db, out bool success)
+        static DataSet Convert(RENRATIAData data, out bool success)
         {
             var job = new DataSet();
             int pos = 0;
             foreach (var size in new[] { "BLUE S 10", "BLUE L 5", "RED S 7", "RED L 3" }.Select(s => s.Split(' ')))
                 Db.Row(job, "ABPOS_EXT", Line, "00", "AB", "000200", (++pos).ToString(), "TS1001", "1", size[0], size[1], size[2], "01", "000001", "Y");
-            var data = db.Data();
             data.SetExt = job;
             data.SetExt.Merge(Mapping());
             success = true;
@@ -70,7 +70,7 @@ namespace RENRATIA.Tests
         public void ConvertToIntex_builds_the_order_records_from_bill_and_routing()
         {
             bool success;
-            DataSet result = Convert(Database("convert", true), out success);
+            DataSet result = Convert(Database("convert", true).Data(), out success);
 
             Assert.True(success);
             DataRow header = Assert.Single(result.Tables["ABKOPF"].Rows.Cast<DataRow>());
@@ -96,8 +96,18 @@ namespace RENRATIA.Tests
         public void ConvertToIntex_fails_a_style_whose_bill_has_no_fabric()
         {
             bool success;
-            Convert(Database("convert_nofabric", false), out success);
+            Db db = Database("convert_nofabric", false);
+            RENRATIAData data = db.Data();
+            Convert(data, out success);
             Assert.False(success);
+
+            // The fabric put back, the same order converted again in that session gets its header.
+            DataSet content = db.Read();
+            BillRow(content, "*", "M", "010", "F", "JERSEY180");
+            db.Write(content);
+            DataSet result = Convert(data, out success);
+            Assert.True(success);
+            Assert.Equal(1, Db.Count(result, "ABKOPF", "ABKAUFLFD", "000200"));
         }
 
         [Fact]

@@ -906,7 +906,7 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         }
         /// <summary>
         /// Holds "KRS+LFD;" keys of the orders that already have a header. Convert2ABPOS also uses
-        /// it for "KRS+LFD+colour;" keys, and it is reset to empty after the header pass.
+        /// it for "KRS+LFD+colour;" keys. It is emptied when Convert2ABPOS starts and after the header pass.
         /// </summary>
         public string processed = "";
         public string ITXMANDANT = "00";
@@ -1136,6 +1136,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
         /// </summary>
         public DataSet Convert2ABPOS()
         {
+            processed = "";
             DataSet srcResult = new DataSet();
             DataSet srcTemp = new DataSet();
             DataSet srcSet = new DataSet();

@@ -11,15 +11,13 @@ using ReflectionStudio.Core.Events;
 namespace ReflectionStudio.Components.UserControls
 {
     /// <summary>
-    /// Base of every report document: the host hands its parameters to SetUp.
+    /// Base of every report document: the host hands its parameters to SetUp, which the document
+    /// overrides.
     /// </summary>
     public class DocumentBase : UserControl
     {
-        public Dictionary<string, object> Parameters { get; private set; }
-
         public virtual void SetUp(Dictionary<string, object> dicParamater)
         {
-            Parameters = dicParamater;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace RENRATIA.Tests
@@ -10,12 +9,6 @@ namespace RENRATIA.Tests
     /// </summary>
     public class CheckTests
     {
-        static object Call(object data, string method, params object[] args)
-        {
-            MethodInfo m = data.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic);
-            return m.Invoke(data, args);
-        }
-
         static DataSet Sheet(params string[] styles)
         {
             var src = new DataSet();
@@ -36,14 +29,14 @@ namespace RENRATIA.Tests
             db.Write(bill);
 
             var args = new object[] { true, Sheet("TS1001", "TS1001", "TS2002"), "FSAB1.xls" };
-            var result = (DataSet)Call(db.Data(), "ConsolidateData", args);
+            var result = (DataSet)Db.Call(db.Data(), "ConsolidateData", args);
 
             Assert.Equal(new[] { "Y", "Y", "N" }, result.Tables["ABPOS_MAT"].Rows.Cast<DataRow>().Select(r => r["FS05"].ToString()));
             Assert.Equal(new[] { "Y", "Y", "N" }, result.Tables["ABPOS_EXT"].Rows.Cast<DataRow>().Select(r => r["FS05"].ToString()));
             Assert.False((bool)args[0]);
 
             args = new object[] { true, Sheet("TS1001"), "FSAB2.xls" };
-            Call(db.Data(), "ConsolidateData", args);
+            Db.Call(db.Data(), "ConsolidateData", args);
             Assert.True((bool)args[0]);
         }
 
@@ -52,7 +45,7 @@ namespace RENRATIA.Tests
         {
             var db = new Db("check_empty");
             var args = new object[] { true, Sheet(), "FSAB3.xls" };
-            Call(db.Data(), "ConsolidateData", args);
+            Db.Call(db.Data(), "ConsolidateData", args);
             Assert.False((bool)args[0]);
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using INTEX.DataBase;
 using WPFExcelReport;
 using Xunit;
@@ -120,8 +119,7 @@ namespace RENRATIA.Tests
             Db.Row(sheet, "ABPOS_MAT", columns, "AB", "000200", "TS1001", "1", "BLUE", "10", "0", "5", "", "", "", "01", "000001");
             Db.Row(sheet, "ABPOS_MAT", columns, "AB", "000200", "TS1001", "1", "RED", "", " ", "", "8", "", "", "01", "000001");
 
-            MethodInfo convert = data.GetType().GetMethod("ConvertToLine", BindingFlags.Instance | BindingFlags.NonPublic);
-            var lines = (DataSet)convert.Invoke(data, new object[] { sheet, "FSAB1.xls" });
+            var lines = (DataSet)Db.Call(data, "ConvertToLine", sheet, "FSAB1.xls");
 
             Assert.Equal(new[] { "1 BLUE S 10", "2 BLUE L 5", "3 RED XL 8" }, lines.Tables["ABPOS_EXT"].Rows.Cast<DataRow>()
                 .Select(r => r["ABPAUFPOS"] + " " + r["ABPFARBE"] + " " + r["ABPGROE"] + " " + r["ABPSOLLMENGE7"]));

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.OracleClient;
 using System.IO;
+using System.Reflection;
 using INTEX.DataBase.Tools;
 using WPFExcelReport;
 
@@ -52,6 +53,15 @@ namespace RENRATIA.Tests
             for (int i = 0; i < names.Length; i++) row[names[i]] = values[i];
             t.Rows.Add(row);
             return row;
+        }
+
+        /// <summary>
+        /// Calls a private method of the data class, which LoadExcelData calls on Windows.
+        /// </summary>
+        public static object Call(object data, string method, params object[] args)
+        {
+            MethodInfo m = data.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic);
+            return m.Invoke(data, args);
         }
 
         public static int Count(DataSet set, string table, string column, string value)

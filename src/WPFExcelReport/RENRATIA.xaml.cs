@@ -24,7 +24,7 @@ namespace WPFExcelReport
     /// </summary>
     public partial class RENRATIA : DocumentBase
     {
-        private Queue<System.Data.DataSet> JobQueue;
+        private System.Collections.Concurrent.ConcurrentQueue<System.Data.DataSet> JobQueue;
         private System.Data.DataSet SetMap;
         private bool IsRunning = false;
 
@@ -101,7 +101,7 @@ namespace WPFExcelReport
         {
             this.InitializeComponent();
             this.Name = "成衣生产计划";
-            JobQueue = new Queue<DataSet>();
+            JobQueue = new System.Collections.Concurrent.ConcurrentQueue<DataSet>();
         }
         #region UI Events
 
@@ -126,12 +126,14 @@ namespace WPFExcelReport
             }
         }
         /// <summary>
-        /// Cleared when the worker finishes, so the next save starts a new run.
+        /// Cleared when the worker finishes, so the next save starts a new run. A job enqueued
+        /// after the worker last found the queue empty starts that run at once.
         /// </summary>
         private void bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             //退出线程后的动作
             IsRunning = false;
+            if (JobQueue.Count > 0) { IsRunning = true; bgWorker.RunWorkerAsync(); }
         }
         private void bgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -219,6 +221,7 @@ namespace WPFExcelReport
                 if (IsRunning == true) return;
                 if (IsRunning == false)
                 {
+                    IsRunning = true;
                     bgWorker.RunWorkerAsync();
                 }
             }
@@ -289,6 +292,7 @@ namespace WPFExcelReport
             }
             catch (System.Exception ex)
             {
+                success = false;
                 ReflectionStudio.Core.Events.Tracer.Error(ex.StackTrace, ex);
             }
         }
@@ -310,6 +314,7 @@ namespace WPFExcelReport
             }
             catch (System.Exception ex)
             {
+                success = false;
                 ReflectionStudio.Core.Events.Tracer.Error(ex.StackTrace, ex);
             }
             return success;
@@ -355,8 +360,8 @@ namespace WPFExcelReport
 
         /// <summary>
         /// Runs on the BackgroundWorker thread and handles jobs one at a time in queue order. An
-        /// exception here ends the loop, so any jobs left in the queue stay there until the next
-        /// save starts the worker.
+        /// exception here ends the loop; any jobs left in the queue start the worker again when it
+        /// completes.
         /// </summary>
         public void AutoRun()
         {
@@ -369,7 +374,7 @@ namespace WPFExcelReport
                     // is running are picked up in the same run.
                     while (JobQueue.Count > 0)
                     {
-                        JobData = JobQueue.Dequeue();
+                        JobQueue.TryDequeue(out JobData);
                         AutoConvert(JobData);
                     }
                 }
@@ -439,13 +444,13 @@ namespace WPFExcelReport
 
                 if (success)
                 {
-                    Upload2Intex(ref jobdata);
-                    ReflectionStudio.Core.Events.EventDispatcher.Instance.RaiseStatus("保存到Intex:", ReflectionStudio.Core.Events.StatusEventType.Saving);
+                    if (Upload2Intex(ref jobdata))
+                        ReflectionStudio.Core.Events.EventDispatcher.Instance.RaiseStatus("保存到Intex:", ReflectionStudio.Core.Events.StatusEventType.Saving);
                 }
             }
             catch (System.Exception ex)
             {
-
+                ReflectionStudio.Core.Events.Tracer.Error(ex.StackTrace, ex);
             }
         }
         #endregion

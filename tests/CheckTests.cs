@@ -41,10 +41,20 @@ namespace RENRATIA.Tests
         }
 
         [Fact]
-        public void ConsolidateData_fails_a_workbook_without_order_rows()
+        public void ConsolidateData_fails_a_workbook_without_order_rows_or_whose_check_breaks()
         {
             var db = new Db("check_empty");
             var args = new object[] { true, Sheet(), "FSAB3.xls" };
+            Db.Call(db.Data(), "ConsolidateData", args);
+            Assert.False((bool)args[0]);
+
+            // No ABPOS_EXT sheet and no quantity yet, so no lines: the check of a style with a bill breaks.
+            var bill = new DataSet();
+            Db.Row(bill, "FSSTUELI", "FSSMANDANT FSSART", "00", "TS1001");
+            db.Write(bill);
+            DataSet sheet = Sheet("TS1001");
+            sheet.Tables.Remove("ABPOS_EXT");
+            args = new object[] { true, sheet, "FSAB4.xls" };
             Db.Call(db.Data(), "ConsolidateData", args);
             Assert.False((bool)args[0]);
         }

@@ -27,7 +27,7 @@ namespace WPFExcelReport
         
         /// <summary>
         /// Takes at most one job per call. First every file in 01Temp is moved to 02Incoming, then
-        /// only the first file found in 02Incoming is read and moved to 03Done. Any others wait for
+        /// only the first file found in 02Incoming is moved to 03Done and read. Any others wait for
         /// later calls.
         /// </summary>
         public DataSet GetJob()
@@ -62,12 +62,12 @@ namespace WPFExcelReport
                 if (Files.Length > 0)
                 {
                     string file = Files[0];
-                    // The file is read and merged before it is moved, so a file that fails to
-                    // parse stays in 02Incoming and is met again on the next call.
-                    dsRes.ReadXml(file);
-                    dsTemp.Merge(dsRes);
+                    // The file is moved before it is read, so a file that fails to parse does not
+                    // stay in 02Incoming and block the files behind it.
                     string filepath = file.Replace(@"\02Incoming\", @"\03Done\");
                     System.IO.File.Move(file, filepath);
+                    dsRes.ReadXml(filepath);
+                    dsTemp.Merge(dsRes);
 
                 }
 
@@ -243,7 +243,7 @@ namespace WPFExcelReport
                 aa = dwMTX["ABPAUFKRS"].ToString().Trim() + dwMTX["ABPAUFLFD"].ToString().Trim();
                 // The counter for an order is created only the first time its key is seen.
                 // Dictionary.Add would throw on a second add of the same key.
-                if (!processed.Contains(aa + ";"))
+                if (!dicanrkr.ContainsKey(aa))
                 {
                     processed = processed + aa + ";";
                     dicanrkr.Add(aa, 0);
@@ -369,8 +369,8 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
             }
             catch (Exception ex)
             {
-                // An exception is only traced and does not change IsSuccess, so a failed check can
-                // still let the file be saved with a partial result.
+                // An exception fails the check, so the file is not saved with a partial result.
+                IsSuccess = false;
                 ReflectionStudio.Core.Events.Tracer.Error(ex.StackTrace, ex);
             }
                 return result;
@@ -458,7 +458,7 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         /// Loads every workbook in the EXCEL folder whose name starts with "FSAB". Each one goes
         /// through these steps in this order: read, drop old lines, expand sizes into lines, check
         /// bills, then save and archive. The return value holds the data of the last file
-        /// processed.
+        /// processed, and of the files before it back to the first one that failed.
         /// </summary>
         public DataSet LoadExcelData()
         {
@@ -503,13 +503,15 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
                                 srcBK.Tables["ABPOS_EXT"].Clear();
                             }
 
+                            // A saved workbook's data is not carried into the next one.
+                            if (IsSuccess) result = new DataSet();
                             result.Merge(srcBK);
                           
                             srcBK = ConvertToLine(srcBK, file);
                             result.Merge(srcBK);
                                                         
-                            // The check runs on the merged result and not only on this file's
-                            // lines, so data merged from earlier files in the loop takes part too.
+                            // The check runs on the merged result: this file's data, and after a
+                            // failure that of the earlier files, which are then not saved.
                             srcBK = ConsolidateData(ref IsSuccess, result, file);
                             if (IsSuccess)
                             {
@@ -736,8 +738,8 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
             }
             catch (Exception ex)
             {
-                // Errors are only traced, and the result may then hold no ABFOLGE table.
-                // Convert2ABPOS reads that table by name right after calling this.
+                // Errors are only traced, and the result may then hold no ABFOLGE table; the
+                // line is then converted without routing.
                 ReflectionStudio.Core.Events.Tracer.Error(ex.StackTrace, ex);
             }
 
@@ -980,6 +982,11 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                 }
                 // 100 is passed to LoadDataTableDef as its limit argument.
                 dsTemp = exAgent.LoadDataTableDef(path, "", 100);
+                // The agent is let go at once, so no later load finds it bound to this workbook.
+                exAgent.Close();
+                exAgent.Dispose();
+                exAgent.KillExcelProcess();
+                exAgent = null;
 
                 path = Path.Combine(ReflectionStudio.Core.PathHelper.ApplicationPath, @"Report\Interface\" + "PRODSETUP.XML");
                 if (File.Exists(path))
@@ -1166,7 +1173,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                     prkr = row["ABPAUFKRS"].ToString(); prlfd = row["ABPAUFLFD"].ToString();
                     // Only the first line of each order gets a header. Its ITXABLFD value comes
                     // from INTEX_MAP and is copied into the converter's INTEXMAP row.
-                    if (!processed.Contains(prkr + prlfd  + ";"))
+                    if (!(";" + processed).Contains(";" + prkr + prlfd  + ";"))
                     {
                         processed = processed + prkr + prlfd + ";";
 
@@ -1222,7 +1229,13 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                     // ABPOS record nor routing.
                     srcTemp = this.INTEXDBC.QueryFSSTUELI(dwRow , 3);
                     if (srcTemp.Tables.Count == 0)
+                    {
+                        // The order's key is taken back so its next line gets the header, and the
+                        // next line starts on a fresh row.
+                        if (hasAB04) processed = processed.Remove(processed.Length - (prkr + prlfd + ";").Length);
+                        rowABPOS = dwABPOS.NewRow();
                         continue;
+                    }
                     srcTemp.Tables[0].TableName = "FSSTUELI_EXT";
                     DataTable dtFSSTUE = srcTemp.Tables[0];
                     color = row["ABPFARBE"].ToString ();
@@ -1348,7 +1361,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                     srcResult.Merge(srcTemp);
                     // Routing steps with supplier "00000000" are passed over. When several steps
                     // have a supplier, the last one sets the line's supplier and its LO/LB fields.
-                    var rows = from abfolge in srcTemp.Tables["ABFOLGE"].AsEnumerable()
+                    var rows = from abfolge in (srcTemp.Tables.Contains("ABFOLGE") ? srcTemp.Tables["ABFOLGE"].AsEnumerable() : Enumerable.Empty<DataRow>())
                                where  abfolge["ABFLIEFNR"].ToString() !="00000000"
                                select abfolge;
                     foreach (DataRow abfolgeRow in rows)
@@ -1389,7 +1402,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                         // One ICC_ABPOSFS record is created per order and colour. The sizes of
                         // every line with that order and colour are then written into it. For
                         // example, S=10 and L=5 fill the S and L columns of one record.
-                        if (!processed.Contains(prkr + prlfd + color + ";"))
+                        if (!(";" + processed).Contains(";" + prkr + prlfd + color + ";"))
                         {
                             processed = processed + prkr + prlfd + color + ";";
                          srcTemp = Convert2ABPOSFS(drxx);

@@ -243,7 +243,7 @@ namespace WPFExcelReport
                 aa = dwMTX["ABPAUFKRS"].ToString().Trim() + dwMTX["ABPAUFLFD"].ToString().Trim();
                 // The counter for an order is created only the first time its key is seen.
                 // Dictionary.Add would throw on a second add of the same key.
-                if (!dicanrkr.ContainsKey(aa))
+                if (!(";" + processed).Contains(";" + aa + ";"))
                 {
                     processed = processed + aa + ";";
                     dicanrkr.Add(aa, 0);

@@ -5,7 +5,6 @@ using ReflectionStudio.Core.Events;
 using INTEX.DataBase.Tools;
 using System;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using lib = INTEX.DataBase.Tools;
 namespace WPFExcelReport
@@ -83,15 +82,15 @@ namespace WPFExcelReport
             DateTime Today = DateTime.Now;
             // Builds yyyyMMdd with two-digit month and day: month 3 becomes "003", then Right
             // keeps "03". This overwrites any ITXDATE loaded by ReSet.
-            today = (Today.Year.ToString() + Right("00" + Today.Month.ToString(), 2)) + Right("00" + Today.Day.ToString(), 2);
+            today = Today.Year.ToString() + Right("00" + Today.Month.ToString(), 2) + Right("00" + Today.Day.ToString(), 2);
             ITXDATE = today;
             #region Save
             if (SetData.Tables.Contains("ABKOPF"))
             {
-                foreach (DataRow row35 in SetData.Tables["ABKOPF"].Rows)
+                foreach (DataRow abkopf in SetData.Tables["ABKOPF"].Rows)
                 {
-                    EventDispatcher.Instance.RaiseStatus("开始创建ABKOPF:" + row35["ABKAUFKRS"].ToString() + "_" + row35["ABKAUFLFD"].ToString(), StatusEventType.BUSY);
-                    INTEXDBC.SaveABKOPF(row35, "50.24");
+                    EventDispatcher.Instance.RaiseStatus("开始创建ABKOPF:" + abkopf["ABKAUFKRS"].ToString() + "_" + abkopf["ABKAUFLFD"].ToString(), StatusEventType.BUSY);
+                    INTEXDBC.SaveABKOPF(abkopf, "50.24");
                 }
             }
             string client = "";
@@ -100,14 +99,14 @@ namespace WPFExcelReport
             string pos = "";
             if (SetData.Tables.Contains("ABPOS"))
             {
-                foreach (DataRow row36 in SetData.Tables["ABPOS"].Rows)
+                foreach (DataRow abpos in SetData.Tables["ABPOS"].Rows)
                 {
-                    EventDispatcher.Instance.RaiseStatus(new StringBuilder().Append("开始创建ABPOS:").Append(row36["ABPAUFKRS"].ToString()).Append("_").Append(row36["ABPAUFLFD"].ToString()).Append("_").Append(row36["ABPAUFPOS"].ToString()).ToString(), ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    client = row36["ABPMANDANT"].ToString();
-                    krs = row36["ABPAUFKRS"].ToString();
-                    lfd = row36["ABPAUFLFD"].ToString();
-                    pos = row36["ABPAUFPOS"].ToString();
-                    INTEXDBC.SaveABPOS(row36, "50.24");
+                    EventDispatcher.Instance.RaiseStatus("开始创建ABPOS:" + abpos["ABPAUFKRS"].ToString() + "_" + abpos["ABPAUFLFD"].ToString() + "_" + abpos["ABPAUFPOS"].ToString(), ReflectionStudio.Core.Events.StatusEventType.BUSY);
+                    client = abpos["ABPMANDANT"].ToString();
+                    krs = abpos["ABPAUFKRS"].ToString();
+                    lfd = abpos["ABPAUFLFD"].ToString();
+                    pos = abpos["ABPAUFPOS"].ToString();
+                    INTEXDBC.SaveABPOS(abpos, "50.24");
                     // Details are cleared only after the new position row is saved, and before any
                     // detail table below is saved. This way old records go, and the rows inserted
                     // further down are not wiped again.
@@ -120,37 +119,37 @@ namespace WPFExcelReport
             }
             if (SetData.Tables.Contains("ABPR"))
             {
-                foreach (DataRow row37 in SetData.Tables["ABPR"].Rows)
+                foreach (DataRow abpr in SetData.Tables["ABPR"].Rows)
                 {
                     // krs, lfd and pos still hold the keys of the last ABPOS row, so the message
                     // for every ABPR row shows that position. They stay empty when SetData has no
                     // ABPOS table.
                     EventDispatcher.Instance.RaiseStatus("开始创建ABPR:" + krs + lfd + pos, ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveABPR(row37, "50.24");
+                    INTEXDBC.SaveABPR(abpr, "50.24");
                 }
             }
             if (SetData.Tables.Contains("ABAUFM"))
             {
-                foreach (DataRow row38 in SetData.Tables["ABAUFM"].Rows)
+                foreach (DataRow abaufm in SetData.Tables["ABAUFM"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建ABAUFM:", ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveABAUFM(row38, "50.24");
+                    INTEXDBC.SaveABAUFM(abaufm, "50.24");
                 }
             }
             if (SetData.Tables.Contains("GAAUF"))
             {
-                foreach (DataRow row39 in SetData.Tables["GAAUF"].Rows)
+                foreach (DataRow gaauf in SetData.Tables["GAAUF"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建GAAUF:" + krs + lfd + pos, ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveGAAUF(row39, "50.24");
+                    INTEXDBC.SaveGAAUF(gaauf, "50.24");
                 }
             }
             if (SetData.Tables.Contains("WDECK"))
             {
-                foreach (DataRow row40 in SetData.Tables["WDECK"].Rows)
+                foreach (DataRow wdeck in SetData.Tables["WDECK"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建WDECK:" + krs + lfd + pos, ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveWDECK(row40, "50.24");
+                    INTEXDBC.SaveWDECK(wdeck, "50.24");
                 }
             }
             if (SetData.Tables.Contains("FDECK"))
@@ -163,25 +162,25 @@ namespace WPFExcelReport
             }
             if (SetData.Tables.Contains("MDECK"))
             {
-                foreach (DataRow row41 in SetData.Tables["MDECK"].Rows)
+                foreach (DataRow mdeck in SetData.Tables["MDECK"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建MDECK:" + krs + lfd + pos, ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveMDECK(row41, "50.24");
+                    INTEXDBC.SaveMDECK(mdeck, "50.24");
                 }
             }
             if (SetData.Tables.Contains("ABFOLGE"))
             {
-                foreach (DataRow row42 in SetData.Tables["ABFOLGE"].Rows)
+                foreach (DataRow abfolge in SetData.Tables["ABFOLGE"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建染纱ABFOLGE:" + krs + lfd + pos, ReflectionStudio.Core.Events.StatusEventType.BUSY);
-                    INTEXDBC.SaveABFOLGE(row42, "50.24");
+                    INTEXDBC.SaveABFOLGE(abfolge, "50.24");
                 }
             }
             if (SetData.Tables.Contains("ICC_ABPOSFS"))
             {
-                foreach (DataRow row43 in SetData.Tables["ICC_ABPOSFS"].Rows)
+                foreach (DataRow abposfs in SetData.Tables["ICC_ABPOSFS"].Rows)
                 {
-                    INTEXDBC.SaveICC_ABPOSFS(row43, "50.24");
+                    INTEXDBC.SaveICC_ABPOSFS(abposfs, "50.24");
                 }
             }
             return true;

@@ -561,16 +561,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABKOPF(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "ABKOPF_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["ABKOPF_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "ABKOPF";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "ABKOPF"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "ABKOPF"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -592,16 +589,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABPOSFS(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "ICC_ABPOSFS_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["ICC_ABPOSFS_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "ICC_ABPOSFS";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "ICC_ABPOSFS"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "ICC_ABPOSFS"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -618,16 +612,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABPOS_EXT(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "ABPOS_EXT_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["ABPOS_EXT_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "ABPOS_EXT";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "ABPOS_EXT"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "ABPOS_EXT"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -644,16 +635,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABPR(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "ABPR_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["ABPR_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "ABPR";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "ABPR"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "ABPR"
                     select dwMap;
             EventDispatcher.Instance.RaiseStatus("转换ABPR:" +
                       dwData["ABPAUFKRS"].ToString() + "-" + dwData["ABPAUFLFD"].ToString () +
@@ -678,7 +666,6 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABFOLGE(DataRow dwABPOS)
         {
             DataSet result = new DataSet();
-            DataSet srcResult = new DataSet();
             try
             {
                 DataTable tbTemp;
@@ -707,15 +694,12 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
                 DataTable dtAPFOLGE = dsAPFOLGE.Tables[0];
                 dtAPFOLGE.TableName = "APFOLGE";
 
-                DataSet srcSet = new DataSet();
-
-                string s = "ABFOLGE_MAP"; DataTable dwIntexMAP = new DataTable();
-                dwIntexMAP = SetExt.Tables[s];
+                DataTable dwIntexMAP = SetExt.Tables["ABFOLGE_MAP"];
                 DataTable dtRecord = new DataTable();
                 dtRecord.TableName = "ABFOLGE";
                 DataRow drRecord = dtRecord.NewRow();
                 var q = from dwMap in dwIntexMAP.AsEnumerable()
-                        where dwMap["FILE"].ToString().Trim().Trim() == "ABFOLGE"
+                        where dwMap["FILE"].ToString().Trim() == "ABFOLGE"
                         select dwMap;
                 EventDispatcher.Instance.RaiseStatus("转换ABFOLGE:",
                        StatusEventType.Info);
@@ -749,16 +733,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2ABAUFM(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "ABAUFM_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["ABAUFM_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "ABAUFM";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "ABAUFM"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "ABAUFM"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -779,16 +760,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2FDECKB(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "FDECKB_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["FDECKB_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "FDECK";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "FDECK"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "FDECK"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -805,16 +783,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2FDECKZ(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "FDECKZ_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["FDECKZ_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "FDECK";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "FDECK"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "FDECK"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -831,16 +806,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2MDECK (DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "MDECK_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["MDECK_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "MDECK";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "MDECK"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "MDECK"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -857,16 +829,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2WDECK(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "WDECK_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["WDECK_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "WDECK";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "WDECK"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "WDECK"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -883,16 +852,13 @@ DataSet ConsolidateData(ref Boolean IsSuccess, DataSet src, string file)
         public DataSet Convert2GAAUF733(DataRow dwData)
         {
             DataSet result = new DataSet();
-            DataSet srcSet = new DataSet();
-            DataSet srcResult;
 
-            string s = "GAAUF733_MAP"; DataTable dwABKOPF = new DataTable();
-            dwABKOPF = SetExt.Tables[s];
+            DataTable dtMap = SetExt.Tables["GAAUF733_MAP"];
             DataTable dtRecord = new DataTable();
             dtRecord.TableName = "GAAUF";
             DataRow drRecord = dtRecord.NewRow();
-            var q = from dwMap in dwABKOPF.AsEnumerable()
-                    where dwMap["FILE"].ToString().Trim().Trim() == "GAAUF"
+            var q = from dwMap in dtMap.AsEnumerable()
+                    where dwMap["FILE"].ToString().Trim() == "GAAUF"
                     select dwMap;
             foreach (DataRow dwMap in q)
             {
@@ -1065,7 +1031,6 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
         {
             DataSet resultDS = new DataSet();
             DataSet ds = new DataSet();
-            DataTable tbTemp = new DataTable();
 
             try
             {
@@ -1146,9 +1111,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
             processed = "";
             DataSet srcResult = new DataSet();
             DataSet srcTemp = new DataSet();
-            DataSet srcSet = new DataSet();
-            string s = "ABPOS_MAP"; DataTable dwABPOSMAP = new DataTable();
-            dwABPOSMAP = SetExt.Tables[s];
+            DataTable dwABPOSMAP = SetExt.Tables["ABPOS_MAP"];
             DataTable dwABPOS = new DataTable();
             dwABPOS.TableName = "ABPOS";
             Boolean hasAB04 = false;
@@ -1159,7 +1122,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
 
             string prkr = "";string prlfd = "";
             var q4 = from dwMap in dwABPOSMAP.AsEnumerable()
-                     where dwMap["FILE"].ToString().Trim().Trim() == "ABPOS"
+                     where dwMap["FILE"].ToString().Trim() == "ABPOS"
                      select dwMap;
             var q5 = from dwABPOS_EXT in SetExt.Tables["ABPOS_EXT"].AsEnumerable()
                      select dwABPOS_EXT;
@@ -1181,7 +1144,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                         dwIntexStd["ITXABKRS"] = row["ABPAUFKRS"].ToString();
                         
                         var q7 = from dwMap in SetExt.Tables["INTEX_MAP"].AsEnumerable()
-                                 where dwMap["FILE"].ToString().Trim().Trim() == "INTEXMAP" & dwMap["FIELD"].ToString().Trim().Trim() == "ITXABLFD"
+                                 where dwMap["FILE"].ToString().Trim() == "INTEXMAP" & dwMap["FIELD"].ToString().Trim() == "ITXABLFD"
                                  select dwMap;
                         foreach (DataRow dwMap in q7)
                         {

@@ -32,9 +32,7 @@ namespace WPFExcelReport
         /// </summary>
         public DataSet GetJob()
         {
-            ArrayList list = new ArrayList() { "A", "B", "C" };
 
-            string dd = (string)list[0];
             DataSet dsRes = new DataSet();
             DataSet dsTemp = new DataSet();
 
@@ -231,22 +229,22 @@ namespace WPFExcelReport
                     // former run next to the new ones.
                     src.Tables["ABPOS_EXT"].Clear();
                 }
-            Dictionary <string , int > dicanrkr = new  Dictionary <string , int>();
-            string aa = "";
+            Dictionary <string , int > dicPos = new  Dictionary <string , int>();
+            string order = "";
             string processed = "";
-            int xxx = 1;
+            int pos = 1;
             var q4 = from dwMTX in src.Tables["ABPOS_MAT"].AsEnumerable()
                      select dwMTX;
             foreach (DataRow dwMTX in q4)
             {
                 string sizes = dwMTX["ABPGROES"].ToString();
-                aa = dwMTX["ABPAUFKRS"].ToString().Trim() + dwMTX["ABPAUFLFD"].ToString().Trim();
+                order = dwMTX["ABPAUFKRS"].ToString().Trim() + dwMTX["ABPAUFLFD"].ToString().Trim();
                 // The counter for an order is created only the first time its key is seen.
                 // Dictionary.Add would throw on a second add of the same key.
-                if (!(";" + processed).Contains(";" + aa + ";"))
+                if (!(";" + processed).Contains(";" + order + ";"))
                 {
-                    processed = processed + aa + ";";
-                    dicanrkr.Add(aa, 0);
+                    processed = processed + order + ";";
+                    dicPos.Add(order, 0);
 
                 }
                 if (sizes.Trim() != "")
@@ -261,12 +259,12 @@ namespace WPFExcelReport
                         dwMTX["ABPGROE"] = "S";
                         dwMTX["ABPSOLLMENGE7"] = dwMTX["ABPGROES"];
                         srcSW = Convert2ABPOS_EXT(dwMTX);
-                        xxx = dicanrkr[aa];
-                        xxx++;
-                        dicanrkr[aa] = xxx;
+                        pos = dicPos[order];
+                        pos++;
+                        dicPos[order] = pos;
                         // The line number is set after mapping, so it replaces whatever the map
                         // put into ABPAUFPOS.
-                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = xxx;
+                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = pos;
                         result.Merge(srcSW);
                     }
                 }
@@ -279,10 +277,10 @@ namespace WPFExcelReport
                         dwMTX["ABPGROE"] = "M";
                         dwMTX["ABPSOLLMENGE7"] = dwMTX["ABPGROEM"];
                         srcSW = Convert2ABPOS_EXT(dwMTX);
-                        xxx = dicanrkr[aa];
-                        xxx++;
-                        dicanrkr[aa] = xxx;
-                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = xxx;
+                        pos = dicPos[order];
+                        pos++;
+                        dicPos[order] = pos;
+                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = pos;
                         result.Merge(srcSW);
                     }
                 }
@@ -295,10 +293,10 @@ namespace WPFExcelReport
                         dwMTX["ABPGROE"] = "L";
                         dwMTX["ABPSOLLMENGE7"] = dwMTX["ABPGROEL"]; 
                         srcSW = Convert2ABPOS_EXT(dwMTX);
-                        xxx = dicanrkr[aa];
-                        xxx++;
-                        dicanrkr[aa] = xxx;
-                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = xxx;
+                        pos = dicPos[order];
+                        pos++;
+                        dicPos[order] = pos;
+                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = pos;
                         result.Merge(srcSW);
                     }
                 }
@@ -311,10 +309,10 @@ namespace WPFExcelReport
                         dwMTX["ABPGROE"] = "XL";
                         dwMTX["ABPSOLLMENGE7"] = dwMTX["ABPGROEXL"]; 
                         srcSW = Convert2ABPOS_EXT(dwMTX);
-                        xxx = dicanrkr[aa];
-                        xxx++;
-                        dicanrkr[aa] = xxx;
-                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = xxx;
+                        pos = dicPos[order];
+                        pos++;
+                        dicPos[order] = pos;
+                        srcSW.Tables[0].Rows[0]["ABPAUFPOS"] = pos;
                         result.Merge(srcSW);
                     }
                 }
@@ -936,7 +934,6 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
             DataSet dsTemp = new DataSet();
             try
             {
-                ArrayList tableNames = new ArrayList();
                 string path = Path.Combine(ReflectionStudio.Core.PathHelper.ApplicationPath, @"Report\Interface\" + "PRODSETUP.xls");
                 if (!File.Exists(path))
                 {
@@ -1115,7 +1112,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
             DataTable dwABPOS = new DataTable();
             dwABPOS.TableName = "ABPOS";
             Boolean hasAB04 = false;
-            String color = ""; string Fklist = "";
+            String color = ""; string size = "";
             DataRow rowABPOS = dwABPOS.NewRow();
            
            
@@ -1202,13 +1199,12 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                     srcTemp.Tables[0].TableName = "FSSTUELI_EXT";
                     DataTable dtFSSTUE = srcTemp.Tables[0];
                     color = row["ABPFARBE"].ToString ();
-                    Fklist = row["ABPGROE"].ToString ();
+                    size = row["ABPGROE"].ToString ();
                     Boolean hasMainFAB = false;
                     // This must be numeric. ConvertToLine copied it from a size column above zero.
                     double cPaiDuan = Convert.ToDouble  ( row["ABPSOLLMENGE7"].ToString()) ;
 
                     DataRow  dwFSST = dtFSSTUE.NewRow();
-                    double xxx = 1;
                     foreach (DataRow item in dtFSSTUE.Rows)
                     {
                         dwFSST.ItemArray = item.ItemArray;
@@ -1231,12 +1227,11 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                         string FSSVBFKT = dwFSST["FSSVBFKT"].ToString();
 
                         string FSSVERL = dwFSST["FSSVERL"].ToString();
-                        xxx = 1;
 
                         // Usage is scaled by FSSVBFKT * 0.000001 and then raised by the loss rate
                         // FSSVERL * 0.0001. For example, 1500000 with factor 1 and loss 300 gives
                         // 1.5 * 1.03 = 1.545.
-                        FSSVERBR = (Convert.ToDouble(FSSVERBR) * xxx * Convert.ToDouble (FSSVBFKT) * 0.000001 * (1 + Convert.ToDouble(FSSVERL) * 0.0001 )).ToString();
+                        FSSVERBR = (Convert.ToDouble(FSSVERBR) * Convert.ToDouble (FSSVBFKT) * 0.000001 * (1 + Convert.ToDouble(FSSVERL) * 0.0001 )).ToString();
                         dwFSST["FSSVERBR"]  = FSSVERBR;
                         EventDispatcher.Instance.RaiseStatus("处理原料需求"
                    + FSSMART + FSSMVAR + FSSMFARBE + 
@@ -1270,7 +1265,7 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                                     continue;
                         if (FSSGROE.Trim() != "")
                             if (FSSGROE.Trim() != "*")
-                                if (FSSGROE.Trim() != Fklist.Trim())
+                                if (FSSGROE.Trim() != size.Trim())
                                     continue;
                         switch (FSSMATKZ)
                         {
@@ -1355,20 +1350,20 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
 
             processed = "";
             DataSet dsABPOS_BS = new DataSet();
-            foreach (DataRow drxx in dwABPOS.Rows)
+            foreach (DataRow drABPOS in dwABPOS.Rows)
                     {
-                        prkr = drxx["ABPAUFKRS"].ToString();
-                        prlfd = drxx["ABPAUFLFD"].ToString();
-                        color = drxx["ABPFARBE"].ToString();
-                        Fklist = drxx["ABPGROE"].ToString().Trim();
-                        string cPaiDuan = drxx["ABPSOLLMENGE7"].ToString();
+                        prkr = drABPOS["ABPAUFKRS"].ToString();
+                        prlfd = drABPOS["ABPAUFLFD"].ToString();
+                        color = drABPOS["ABPFARBE"].ToString();
+                        size = drABPOS["ABPGROE"].ToString().Trim();
+                        string cPaiDuan = drABPOS["ABPSOLLMENGE7"].ToString();
                         // One ICC_ABPOSFS record is created per order and colour. The sizes of
                         // every line with that order and colour are then written into it. For
                         // example, S=10 and L=5 fill the S and L columns of one record.
                         if (!(";" + processed).Contains(";" + prkr + prlfd + color + ";"))
                         {
                             processed = processed + prkr + prlfd + color + ";";
-                         srcTemp = Convert2ABPOSFS(drxx);
+                         srcTemp = Convert2ABPOSFS(drABPOS);
                             dsABPOS_BS.Merge(srcTemp);
                             
                             }
@@ -1380,8 +1375,8 @@ public RENRATIAData (OracleConnection _OracleDB,IntexReptServBLClient _proxy, st
                         {
                             // A size is written only if the record has a column of that exact
                             // name. Otherwise the quantity is dropped.
-                            if (dr.Table.Columns.Contains(Fklist))
-                            dr[Fklist] = cPaiDuan;
+                            if (dr.Table.Columns.Contains(size))
+                            dr[size] = cPaiDuan;
                         }
                     }
 

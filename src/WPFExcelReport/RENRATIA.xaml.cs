@@ -33,8 +33,7 @@ namespace WPFExcelReport
         {
             get
             {
-                var x = DateTime.Now.Year;
-                return x.ToString()
+                return DateTime.Now.Year.ToString()
                     + m_Data.Right("00" + System.DateTime.Now.Month.ToString(), 2)
                     + m_Data.Right("00" + System.DateTime.Now.Day.ToString(), 2);
             }
@@ -65,7 +64,7 @@ namespace WPFExcelReport
         /// <summary>
         /// Reads the current row of the ABPOS_MAT view; null when there is none.
         /// </summary>
-        private DataRow dwABPOS_EXT
+        private DataRow dwABPOS_MAT
         {
             get
             {
@@ -190,7 +189,7 @@ namespace WPFExcelReport
                     DataRow dwSRHADBM_EXT = sSRHADBM_EXT.Tables[0].Rows[0];
                     txtSPRACHKZ.Text = dwSRHADBM_EXT["HRSPRKZ"].ToString();
                     UserID = uid;
-                    m_Data.UserID = uid; UserID = uid;
+                    m_Data.UserID = uid;
                     // Working date is the year followed by a two-digit month and day, for example
                     // month 3 gives 03.
                     m_Data.WorkingDate = DateTime.Now.Year.ToString()

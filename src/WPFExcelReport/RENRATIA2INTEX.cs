@@ -11,7 +11,6 @@ namespace WPFExcelReport
 {
     public class RENRATIA2INTEX : BaseFunction
     {
-        private OracleCommand or1;
         public OracleConnection OracleDB;
         private INTEXDBC INTEXDBC;
         /// <summary>

@@ -155,11 +155,11 @@ namespace WPFExcelReport
             // Styles already queried are kept in a ";"-separated list, so a style that repeats
             // across many rows costs one query.
             string processed = "";
-            foreach(var xx in q1)
+            foreach(var style in q1)
             {
                 // The padded style is the query key. Rows are matched below on trimmed values, so
                 // trailing spaces in the sheet do not matter.
-                string ABPART = Left(xx.ABPART + "            ", 20);
+                string ABPART = Left(style.ABPART + "            ", 20);
                 if (!processed.Contains(ABPART + ";"))
                 {
                     processed = processed + ABPART + ";";

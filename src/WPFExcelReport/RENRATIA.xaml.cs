@@ -331,11 +331,11 @@ namespace WPFExcelReport
         public void ResetSetInterface()
         {
             SetMap = new INTEX.DataBase.SETINTEXDB();
-            DataSet ssmString = new DataSet();
+            DataSet ssmMapping = new DataSet();
             string sf = System.IO.Path.Combine(ReflectionStudio.Core.PathHelper.ApplicationPath,
                               "Report\\Interface\\FSABMAPINTEX.XML");
-            ssmString.ReadXml(sf);
-            SetMap.Merge(ssmString);
+            ssmMapping.ReadXml(sf);
+            SetMap.Merge(ssmMapping);
             if (SetMap.Tables.Contains("ABPOS_EXT")) SetMap.Tables["ABPOS_EXT"].Clear();
             if (SetMap.Tables.Contains("ABPOS_MAT")) SetMap.Tables["ABPOS_MAT"].Clear();
         }
@@ -413,7 +413,6 @@ namespace WPFExcelReport
         {
             try
             {
-                DataSet ssvExt = new DataSet();
                 success = true; failreason = "";
                 ReflectionStudio.Core.Events.EventDispatcher.Instance.RaiseStatus("开始转换:",
                               ReflectionStudio.Core.Events.StatusEventType.Working);
